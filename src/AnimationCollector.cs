@@ -317,7 +317,6 @@ namespace KeyShot11SwAddIn
             meterScale = 1.0f;
             currentStudy = null;
             fps = 30.0;
-            interpolate = true;
             prevTime = 0.0;
             outputAnimations = false;
         }   
