@@ -181,6 +181,7 @@ namespace SolidWorks.Interop.sldworks
         [JsonProperty("view")] internal string view;
         [JsonProperty("studies")] internal List<MotionStudy> studies = new List<MotionStudy>();
         [JsonProperty("selection")] internal List<Dictionary<string, string>> selection = new List<Dictionary<string, string>>();
+        static readonly Dictionary<string, object> read = new Dictionary<string, object>();
         Component2 root;
         Feature firstFeature;
         readonly Dictionary<string, Feature> features = new Dictionary<string, Feature>();
@@ -202,6 +203,9 @@ namespace SolidWorks.Interop.sldworks
             path = path_;
             root = new Component2 { children = components };
             root.Link(null, this, file);
+            foreach (Body2 body in bodies)
+                body.faces = body.faces.Select((f, i) => Same(path + "|" + body.Name + "|" + i + JsonConvert.SerializeObject(f), f)).ToArray();
+            materials = materials.Select(m => Same(path + "|" + JsonConvert.SerializeObject(m), m)).ToList();
             foreach (Face2 face in bodies.SelectMany(b => b.faces).Where(f => f.featureName != null))
             {
                 if (!features.ContainsKey(face.featureName))
@@ -226,6 +230,15 @@ namespace SolidWorks.Interop.sldworks
             selected = selection.Select(s => Tuple.Create(FindComponent(s["component"]), s.ContainsKey("face") ? Entity("face:" + s["face"]) : null)).ToList();
             foreach (MotionStudy study in studies)
                 study.doc = this;
+        }
+
+        /// <summary>A face or material read again unchanged, in a document of the same path, is the
+        /// object read before, as the host hands out one object for each entity.</summary>
+        static T Same<T>(string key, T fresh)
+        {
+            if (!read.ContainsKey(key))
+                read[key] = fresh;
+            return (T)read[key];
         }
 
         /// <summary>An entity of this document: "document", "component:NAME", "body:NAME",
