@@ -974,9 +974,9 @@ namespace KeyShot11SwAddIn
                 return;
 
             String filename = "";
-            Dictionary<int, Tuple<Camera, string>> cameraList = detectCameras(modelDoc);
             String selectedCamera;
             selectedCamera = GetActiveCameraName(modelDoc);
+            Dictionary<int, Tuple<Camera, string>> cameraList = detectCameras(modelDoc);
 
             int flags = 0x62831853;
             if (Export)

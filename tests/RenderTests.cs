@@ -15,7 +15,7 @@ public class RenderTests
             host.Click("Render");
         }
         string[] link = Host.Link();
-        Assert.StartsWith("connect \"\" up=1 meterScale=1000", link[0]);
+        Assert.StartsWith("connect \"\" up=1 meterScale=1000 versions=10-12 update=0 camera=\"Camera1\"", link[0]);
         Assert.Equal("beginGroup \"Robot\"", link[1]);
         Assert.Equal("disconnect", link.Last());
         // Each visible component in its place relative to its parent, in mm; the hidden Bracket-3
@@ -81,7 +81,7 @@ public class RenderTests
             Assert.Equal(new[] { "Save As", "Successfully exported to \"" + scene + "\"" }, host.Dialogs);
         }
         string[] lines = File.ReadAllLines(scene);
-        Assert.Equal("openFile \"" + scene + "\" \"Robot\" up=1 meterScale=1000 camera=\"Camera2\" id=1652758611", lines[0]);
+        Assert.Equal("openFile \"" + scene + "\" \"Robot\" up=1 meterScale=1000 camera=\"Camera1\" id=1652758611", lines[0]);
         Assert.Equal("beginGroup \"Robot\"", lines[1]);
         Assert.Equal(3, lines.Count(l => l == "beginTriangleObject \"Bracket\""));
         Assert.Equal("closeFile", lines.Last());
