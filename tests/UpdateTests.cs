@@ -86,11 +86,17 @@ public class UpdateTests
         Assert.Contains("beginGroup \"Base\"", link);
     }
 
-    [Fact]
-    public void LightweightComponentsAreResolvedOnYesAndFromThenOnWithoutAsking()
+    static JObject WithLightweightBase()
     {
         JObject doc = Host.Example();
         doc["components"][0]["state"] = "lightweight";
+        return doc;
+    }
+
+    [Fact]
+    public void LightweightComponentsAreResolvedOnYesAndFromThenOnWithoutAsking()
+    {
+        JObject doc = WithLightweightBase();
         using (var host = new Host())
         {
             host.Open(doc);
@@ -107,8 +113,7 @@ public class UpdateTests
     [Fact]
     public void LightweightComponentsAreSentAsTheyAreOnNoAndNothingIsSentOnCancel()
     {
-        JObject doc = Host.Example();
-        doc["components"][0]["state"] = "lightweight";
+        JObject doc = WithLightweightBase();
         using (var host = new Host())
         {
             host.Open(doc);
