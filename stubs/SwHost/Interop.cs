@@ -29,10 +29,10 @@ namespace SolidWorks.Interop.SwCommands
 namespace SolidWorks.Interop.swconst
 {
     public enum swDocumentTypes_e { swDocNONE = 0, swDocPART = 1, swDocASSEMBLY = 2, swDocDRAWING = 3 }
-    public enum swInConfigurationOpts_e { swThisConfiguration = 1, swAllConfiguration = 2, swSpecifyConfiguration = 3 }
-    public enum swBodyType_e { swAllBodies = -1, swSolidBody = 0, swSheetBody = 1, swWireBody = 2 }
+    public enum swInConfigurationOpts_e { swThisConfiguration = 1 }
+    public enum swBodyType_e { swAllBodies = -1 }
     public enum swBodyInfo_e { swNormalBody_e = 0, swUserBody_e = 1 }
-    public enum swComponentSuppressionState_e { swComponentSuppressed = 0, swComponentLightweight = 1, swComponentFullyResolved = 2, swComponentResolved = 3, swComponentFullyLightweight = 4 }
+    public enum swComponentSuppressionState_e { swComponentSuppressed = 0, swComponentLightweight = 1, swComponentResolved = 3, swComponentFullyLightweight = 4 }
     public enum swLengthUnit_e { swMM = 0, swCM = 1, swMETER = 2, swINCHES = 3, swFEET = 4, swFEETINCHES = 5, swANGSTROM = 6, swNANOMETER = 7, swMICRON = 8, swMIL = 9, swUIN = 10 }
     public enum swSelectType_e { swSelFACES = 2, swSelCOMPONENTS = 20 }
 }
