@@ -14,20 +14,18 @@ namespace KeyShot11SwAddIn
         static readonly string[] commands = { "Render", "Update", "Export" };
         static readonly int[] docTypes = { (int)swDocumentTypes_e.swDocPART, (int)swDocumentTypes_e.swDocASSEMBLY };
         ISldWorks iSwApp;
-        int addinId;
         ModelOutputter modelOutputter;
 
         public bool ConnectToSW(object ThisSW, int Cookie)
         {
             iSwApp = (ISldWorks)ThisSW;
-            addinId = Cookie;
             if (!SceneApiWrapper.setup())
                 return false;
             modelOutputter = new ModelOutputter(iSwApp, 11);
-            iSwApp.SetAddinCallbackInfo2(0, this, addinId);
+            iSwApp.SetAddinCallbackInfo2(0, this, Cookie);
             foreach (int docType in docTypes)
                 foreach (string command in commands)
-                    iSwApp.AddMenuItem5(docType, addinId, command + menu, -1, command, "", command + " in KeyShot", "");
+                    iSwApp.AddMenuItem5(docType, Cookie, command + menu, -1, command, "", command + " in KeyShot", "");
             return true;
         }
 
