@@ -242,17 +242,6 @@ namespace KeyShot11SwAddIn
             NurbsObject nurbs = new NurbsObject(trimCurveArray, meterScale, outputDefinitions);
             int instanceId = nurbs.output(bodyName, matId);
             ksBody.instanceIds.Add(instanceId);
-            double lastDouble = trimCurveArray.Last();
-            byte[] bytes = BitConverter.GetBytes(lastDouble);
-            Int16 shortMid1 = BitConverter.ToInt16(bytes, 0);
-            Int16 shortMid2 = BitConverter.ToInt16(bytes, bytes.Length / 2);
-            // Recurses while the two 16-bit halves of the last double in the trim curve array
-            // satisfy this test. The same face and arguments are passed again, so termination
-            // depends on GetTrimCurves2 returning different data on the next call.
-            if (shortMid1 > 1 && shortMid2 < shortMid1)
-            {
-                OutputNURBS(face, bodyName, matId, meterRatio, ksBody);
-            }
         }
 
         private void OutputFace(Face2 face, ref int triangleOffset, float meterRatio)
@@ -802,7 +791,7 @@ namespace KeyShot11SwAddIn
 
         /// <summary>
         /// Returns how many document units make one meter, e.g. 1000 for millimeters. Unlisted
-        /// units keep 1, and swUIN yields 0, which collapses coordinates to zero.
+        /// units keep 1.
         /// </summary>
         private float GetMeterScale(ModelDoc2 modelDoc)
         {
@@ -835,7 +824,7 @@ namespace KeyShot11SwAddIn
                         _meterScale = (float)1e6;
                         break;
                     case swLengthUnit_e.swMIL:
-                        _meterScale = (float)0.000621371192;
+                        _meterScale = (float)39370.08;
                         break;
                     case swLengthUnit_e.swMM:
                         _meterScale = (float)1000;
@@ -844,7 +833,7 @@ namespace KeyShot11SwAddIn
                         _meterScale = (float)1e9;
                         break;
                     case swLengthUnit_e.swUIN:
-                        _meterScale = (float)0;
+                        _meterScale = (float)39370080;
                         break;
                     default:
                         break;
@@ -941,6 +930,7 @@ namespace KeyShot11SwAddIn
             }
 
             this.AnimationCollector.reset();
+            this.totalProgress = 0.0f;
             this.meterScale = GetMeterScale(modelDoc);
             this.AnimationCollector.setMeterScale(meterScale);
             // Kept false until the connection or file is open, and reset at the end, so other code

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 public class RenderTests
@@ -117,11 +118,39 @@ public class RenderTests
     {
         var doc = Host.Example();
         doc["path"] = "";
+        Assert.Equal("beginGroup \"SOLIDWORKS document\"", Render(doc)[1]);
+    }
+
+    /// <summary>Opens the document, clicks Render: the link's lines.</summary>
+    static string[] Render(JObject doc)
+    {
         using (var host = new Host())
         {
             host.Open(doc);
             host.Click("Render");
         }
-        Assert.Equal("beginGroup \"SOLIDWORKS document\"", Host.Link()[1]);
+        return Host.Link();
+    }
+
+    [Fact]
+    public void ANurbsFaceIsSentOnce()
+    {
+        // The Base part in mm, its NURBS face's last control point at a 30 mm corner.
+        JObject part = (JObject)Host.Example()["documents"]["C:\\Models\\Base.SLDPRT"];
+        part["unit"] = "mm";
+        part["bodies"][0]["faces"][0]["nurbs"]["points"] = JArray.Parse("[-0.1, -0.1, 0.01, 0.1, -0.1, 0.01, -0.1, 0.1, 0.01, 0.03, 0.03, 0.03]");
+        string[] link = Render(part);
+        Assert.Single(link, l => l.StartsWith("beginNURBSObject"));
+        Assert.Contains("addControlPoint 30 30 30 1", link);
+        Assert.Equal("disconnect", link.Last());
+    }
+
+    [Theory]
+    [InlineData("mil", "addVertex 1000 0 0")]
+    [InlineData("uin", "addVertex 1e+06 0 0")]
+    public void VerticesOfAnInchLongEdgeAreSentInTheDocumentsUnit(string unit, string vertex)
+    {
+        string[] link = Render(JObject.Parse("{ 'unit': '" + unit + "', 'bodies': [{ 'name': 'Edge', 'faces': [{ 'triangles': [0, 0, 0, 0.0254, 0, 0, 0, 0.0254, 0] }] }] }"));
+        Assert.Contains(vertex, link);
     }
 }

@@ -35,6 +35,13 @@ public class UpdateTests
         Assert.Equal("disconnect", update.Last());
     }
 
+    [Fact]
+    public void EachSendReportsItsProgressFromZero()
+    {
+        string[] update = RenderThenUpdate(doc => { });
+        Assert.Equal("setProgress \"Base-1\" 0", update.First(l => l.StartsWith("setProgress")));
+    }
+
     [Theory]
     [InlineData("stamp", false, true)]
     [InlineData("other document", true, true)]
