@@ -98,6 +98,7 @@ namespace KeyShot11SwAddIn
                 ResolveLightWeights = Convert.ToBoolean(regKey.GetValue("ResolveLightWeights"));
             else
                 ResolveLightWeights = false;
+            regKey.Close();
         }
         private void SetRenderMatMaps(Object[] renderMats)
         {
@@ -905,10 +906,11 @@ namespace KeyShot11SwAddIn
                 assemblyDoc = (AssemblyDoc)modelDoc;
                 Object[] comps = assemblyDoc.GetComponents(true) as Object[];
                 int lwCount = 0;
-                foreach (Component2 comp in comps)
-                {
-                    lwCount += CountLightWeight(comp);
-                }
+                if (comps != null)
+                    foreach (Component2 comp in comps)
+                    {
+                        lwCount += CountLightWeight(comp);
+                    }
                 if (lwCount > 0)
                 {
                     if (ResolveLightWeights)
@@ -973,7 +975,7 @@ namespace KeyShot11SwAddIn
             {
 
                 SaveFileDialog sfd = new SaveFileDialog();
-                sfd.InitialDirectory = "%USERPROFILE%/Documents";
+                sfd.InitialDirectory = Environment.ExpandEnvironmentVariables("%USERPROFILE%/Documents");
                 sfd.Filter = "KeyShot scenes (*.bip)|*.bip";
                 sfd.FilterIndex = 1;
                 sfd.RestoreDirectory = true;
@@ -1019,6 +1021,12 @@ namespace KeyShot11SwAddIn
                 case swDocumentTypes_e.swDocNONE:
                     break;
                 case swDocumentTypes_e.swDocDRAWING:
+                    SceneApiWrapper.endGroup();
+                    if (Export)
+                        SceneApiWrapper.closeFile();
+                    else
+                        SceneApiWrapper.disconnect();
+                    SceneApiWrapper.connected = false;
                     return;
                 case swDocumentTypes_e.swDocPART:
                     parentSelected = true;
